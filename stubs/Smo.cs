@@ -78,9 +78,9 @@ namespace Microsoft.SqlServer.Management.Smo
 		public Database this[string name]
 		{
 			get {
-				object found = l_server.ConnectionContext.Execute(null,
-					"SELECT SCHEMA_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = @name", true, "@name", name);
-				return found == null ? null : new Database(l_server, (string)found);
+				object comment = l_server.ConnectionContext.Execute(null,
+					"SELECT SCHEMA_COMMENT FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = @name", true, "@name", name);
+				return comment == null ? null : new Database(l_server, name, (string)comment);
 			}
 		}
 	}
@@ -89,29 +89,18 @@ namespace Microsoft.SqlServer.Management.Smo
 	{
 		private readonly Server l_server;
 		private readonly string l_name;
-		private CompatibilityLevel? l_level;
-
-		internal Database(Server server, string name)
-		{
-			l_server = server;
-			l_name = name;
-		}
 
 		// The level is kept as the database's schema comment; one that never had one reports the
 		// level of the server's major version.
-		public CompatibilityLevel CompatibilityLevel
+		internal Database(Server server, string name, string comment)
 		{
-			get {
-				if (l_level == null) {
-					int level;
-					string comment = (string)l_server.ConnectionContext.Execute(null,
-						"SELECT SCHEMA_COMMENT FROM information_schema.SCHEMATA WHERE SCHEMA_NAME = @name", true, "@name", l_name);
-					l_level = (CompatibilityLevel)(int.TryParse(comment, out level) ? level : l_server.VersionMajor * 10);
-				}
-				return l_level.Value;
-			}
-			set { l_level = value; }
+			int level;
+			l_server = server;
+			l_name = name;
+			CompatibilityLevel = (CompatibilityLevel)(int.TryParse(comment, out level) ? level : server.VersionMajor * 10);
 		}
+
+		public CompatibilityLevel CompatibilityLevel { get; set; }
 
 		public void Alter()
 		{

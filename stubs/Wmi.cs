@@ -23,7 +23,10 @@ namespace Microsoft.SqlServer.Management.Smo.Wmi
 		// The service of that name, or null where there is none.
 		public Service this[string name]
 		{
-			get { return File.Exists(Path.Combine(ManagedComputer.Folder, name)) ? new Service(name) : null; }
+			get {
+				string path = Path.Combine(ManagedComputer.Folder, name);
+				return File.Exists(path) ? new Service(path) : null;
+			}
 		}
 	}
 
@@ -31,9 +34,9 @@ namespace Microsoft.SqlServer.Management.Smo.Wmi
 	{
 		private readonly string l_path;
 
-		internal Service(string name)
+		internal Service(string path)
 		{
-			l_path = Path.Combine(ManagedComputer.Folder, name);
+			l_path = path;
 			Refresh();
 		}
 

@@ -10,12 +10,18 @@ namespace Backend.Tests
 	// ClSmoAccess against the MariaDB server that .ci/run starts, with the README's login.
 	public class SmoAccessTests
 	{
-		private static ClSmoAccess Connect(string database, string login = "backend", string password = "backend")
+		private static ClSmoAccess NewSmo(string login, string password)
 		{
 			ClSmoAccess smo = new ClSmoAccess();
 			smo.InstanceName = @"localhost\SQLEXPRESS";
 			smo.Login = login;
 			smo.Password = password;
+			return smo;
+		}
+
+		private static ClSmoAccess Connect(string database, string login = "backend", string password = "backend")
+		{
+			ClSmoAccess smo = NewSmo(login, password);
 			smo.ConnectServer();
 			smo.DatabaseName = database;
 			return smo;
@@ -27,14 +33,10 @@ namespace Backend.Tests
 			smo.ExecuteNonQuery(smo.AddQuery(sql));
 		}
 
-
 		[Fact]
 		public void ConnectServer_ReturnsVersionOrThrowsOnWrongPassword()
 		{
-			ClSmoAccess smo = new ClSmoAccess();
-			smo.InstanceName = @"localhost\SQLEXPRESS";
-			smo.Login = "backend";
-			smo.Password = "backend";
+			ClSmoAccess smo = NewSmo("backend", "backend");
 			string version = smo.ConnectServer();
 			Assert.StartsWith(smo.VersionMajor + ".", version);
 			Assert.True(smo.VersionMajor > 0);
