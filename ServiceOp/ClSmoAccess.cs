@@ -40,7 +40,6 @@ namespace ServiceOp
         {
             l_comp = new ManagedComputer();
             smoAccess = new SmoAccess.ClSmoAccess();
-            Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server();
         }
 
         static int Main(string[] args)
@@ -83,7 +82,7 @@ namespace ServiceOp
                     }
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Any exception, including a failed stop, maps to exit code 1 so the launching
                 // application sees a plain failure.
