@@ -97,10 +97,8 @@ namespace ServiceOp
         /// </summary>
         public bool StartService()
         {
-            int iRet = 0;
-
             // サービス稼働状況の取得
-            iRet = smoAccess.IsServiceRunning();
+            int iRet = smoAccess.IsServiceRunning();
             
             // サービスが稼働してない場合
             if (iRet != 0)
@@ -116,10 +114,8 @@ namespace ServiceOp
         /// </summary>
         public bool ReStartService()
         {
-            int iRet = 0;
-
             // サービス稼働状況の取得
-            iRet = smoAccess.IsServiceRunning();
+            int iRet = smoAccess.IsServiceRunning();
 
             // Stop is issued only when the service is running; a stopped service is left alone and
             // just checked again after the wait.
@@ -189,18 +185,16 @@ namespace ServiceOp
                 return (bRet);
             }
 
-            bRet = false;
             // サービスパス
             string[] sql = args[2].Split(delim ); 
             // The path must contain exactly one backslash; zero or several give a length other
             // than 2 and fail.
             if (sql.Length != 2)
             {
-                return (bRet);
+                return false;
             }
 
-            bRet = true;
-            return (bRet);
+            return true;
         }
     }
 }

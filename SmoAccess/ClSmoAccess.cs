@@ -87,7 +87,6 @@ namespace SmoAccess
             l_avlsvrcnt = 0;
             l_avlsvr = new StringCollection();
             l_ds = new DataSet();
-            new Server();
         }
 
         //-----------------
@@ -242,7 +241,6 @@ namespace SmoAccess
         public int AddLogin()
         {
             string qry;
-            int iret;
 
             try{
             	// The login must exist before it can be added to a role, so these two statements
@@ -253,14 +251,12 @@ namespace SmoAccess
                 // Grants the new login the sysadmin server role.
                 qry = "sp_addsrvrolemember N'" + _EscapeLiteral(l_AdLogin) + "', 'sysadmin'";
                 l_con.ExecuteNonQuery(qry);
-
-                iret = 0;
             }
             catch(Exception e){
                 throw e;
             }
 
-            return iret;
+            return 0;
         }    
 
         //-----------------
@@ -355,13 +351,10 @@ namespace SmoAccess
         //-----------------
         public string GetColumnString(int rowIndex, int colIndex)
         {
-            string str;
-
             DataTable tbl = l_ds.Tables[0];
             DataRow row = tbl.Rows[rowIndex];
-            str = row[colIndex].ToString();
 
-            return str;
+            return row[colIndex].ToString();
         }
 
         //-----------------
@@ -371,9 +364,7 @@ namespace SmoAccess
             DataRow row =  tbl.Rows[rowIndex];
             // Unboxes directly, so the column must hold a SQL int. Any other type or NULL throws
             // InvalidCastException.
-            int iret = (int)row[columnIndex];
-
-            return iret;
+            return (int)row[columnIndex];
         }
 
 

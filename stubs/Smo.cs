@@ -17,10 +17,6 @@ namespace Microsoft.SqlServer.Management.Smo
 	{
 		private Version l_version;
 
-		public Server() : this(new ServerConnection())
-		{
-		}
-
 		public Server(ServerConnection serverConnection)
 		{
 			ConnectionContext = serverConnection;
