@@ -197,7 +197,7 @@ namespace SmoAccess
             l_avlsvr.Clear();
 
             // The false argument lists servers across the network, not only local ones.
-            DataTable svrTbl = Microsoft.SqlServer.Management.Smo.SmoApplication.EnumAvailableSqlServers(false);
+            DataTable svrTbl = SmoApplication.EnumAvailableSqlServers(false);
             DataRow[] rowArray = svrTbl.Select("", "Server Asc");
 
 	        foreach (DataRow r in rowArray) 
